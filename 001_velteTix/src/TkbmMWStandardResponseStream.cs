@@ -1,0 +1,6 @@
+namespace velteTix
+{
+public class TkbmMWStandardResponseStream : TkbmMWCustomResponseStream
+{
+}
+}
