@@ -81,6 +81,8 @@ namespace velteTix
 
         public const String StreamFormat = "STANDARD";
         public const int StreamIdentifier = 0x0AAA0AFF;
+        // "ZENMEVIO X", 8 size digits, a space, 'X', 2 checksum digits, CR LF.
+        const int VerificationHeaderSize = 24;
 
         public MemoryStream FDataStream;
         public MemoryStream Stream;
@@ -105,9 +107,10 @@ namespace velteTix
             this.zenmeVioNumberFormat.NegativeSign = "-";
             // Date-times go out as 17 digits, e.g. 2020-01-02 03:04:05.006 becomes
             // "20200102030405006".
-            this.zenmeVioDateTimeFormat.FullDateTimePattern = "yyyyMMddHHmmssfff";
+            // Set last, since setting the long date or time pattern resets the full pattern.
             this.zenmeVioDateTimeFormat.LongDatePattern = "yyyyMMdd";
             this.zenmeVioDateTimeFormat.LongTimePattern = "HHmmssfff";
+            this.zenmeVioDateTimeFormat.FullDateTimePattern = "yyyyMMddHHmmssfff";
         }
 
         // Write an integer
@@ -262,7 +265,7 @@ namespace velteTix
         }
 
         /// <summary>
-        /// Not called by WriteVariant, which sends byte[] through WriteVariantArray instead.
+        /// Called by WriteVariant for byte[], which goes out as type varArray|varByte.
         /// </summary>
         public void WriteVariantByteArray(Object aVariant)
         {
@@ -300,11 +303,19 @@ namespace velteTix
 
             Type T = aVariant.GetType();
 
-            // Arrays are checked first, so byte[] is also sent as a variant array.
+            // Arrays are checked first; byte[] is sent as a byte array, others as variant arrays.
             if (T.IsArray)
             {
-                WriteType(varArray | varVariant);
-                WriteVariantArray(aVariant);
+                if (aVariant is byte[])
+                {
+                    WriteType(varArray | varByte);
+                    WriteVariantByteArray(aVariant);
+                }
+                else
+                {
+                    WriteType(varArray | varVariant);
+                    WriteVariantArray(aVariant);
+                }
             }
             else
                 if (aVariant is IkbmMWObject)
@@ -385,20 +396,19 @@ namespace velteTix
             byte XORSum;
             int l, i, L;
             char[] C;
-            byte[] B = new byte[varWord64];
+            byte[] B = new byte[VerificationHeaderSize];
 
             l = ATransport.Read(B, 0, B.Length);
-            if (l != varWord64)
+            if (l != VerificationHeaderSize)
                 return -1;
 
-            C = new char[varWord64];
-            for (i = 0; i < varWord64; i++)
+            C = new char[VerificationHeaderSize];
+            for (i = 0; i < VerificationHeaderSize; i++)
                 C[i] = (char)B[i];
             S = new String(C);
 
-            // Characters 7 to 14 are parsed as the size; in a header built by
-            // GenerateVerificationHeader the size digits start at index 10.
-            SS = S.Substring(7, 8);
+            // Characters 10 to 17 are the size, as GenerateVerificationHeader writes them.
+            SS = S.Substring(10, 8);
             try
             {
                 L = int.Parse(SS, NumberStyles.HexNumber);
@@ -410,13 +420,13 @@ namespace velteTix
 
             XORSum = 0x00;
             C = S.ToCharArray();
-            // The checksum covers the first 16 characters (varShortInt), which is through the size
-            // digits and the space.
+            // The checksum covers the first 16 characters (varShortInt): "ZENMEVIO X" and the
+            // first 6 size digits.
             for (i = 0; i < varShortInt; i++)
                 XORSum = (byte)((XORSum ^ C[i]) & 0xFF);
 
-            // Reads the two hex checksum digits at offset 17 (varByte).
-            SS = S.Substring(varByte, 2);
+            // Reads the two hex checksum digits at offset 20, after the space and 'X'.
+            SS = S.Substring(20, 2);
             try
             {
                 if (int.Parse(SS, NumberStyles.HexNumber) != XORSum)
@@ -495,17 +505,17 @@ namespace velteTix
 
         public DateTime ReadDate()
         {
-            return DateTime.Parse(ReadString(), zenmeVioDateTimeFormat);
+            return DateTime.ParseExact(ReadString(), "D", zenmeVioDateTimeFormat);
         }
 
         public DateTime ReadTime()
         {
-            return DateTime.Parse(ReadString(), zenmeVioDateTimeFormat);
+            return DateTime.ParseExact(ReadString(), "T", zenmeVioDateTimeFormat);
         }
 
         public DateTime ReadDateTime()
         {
-            return DateTime.Parse(ReadString(), zenmeVioDateTimeFormat);
+            return DateTime.ParseExact(ReadString(), "F", zenmeVioDateTimeFormat);
         }
 
         public int ReadSize()

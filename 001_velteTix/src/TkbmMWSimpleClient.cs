@@ -88,7 +88,7 @@ public class TkbmMWSimpleClient : Component
         return ReleaseStateEx(AServiceName, AServiceVersion, this.StateID);
     }
 
-    public Object SendRequestEx(String AServiceName, String AServiceVersion, int AStateID, String AFunction, Object[] AArgs)
+    public Object SendRequestEx(String AServiceName, String AServiceVersion, int AStateID, String AFunction, params Object[] AArgs)
     {
 
         try
@@ -204,7 +204,7 @@ public class TkbmMWSimpleClient : Component
         }
     }
 
-    public Object  SendRequest(String AServiceName, String AServiceVersion, String AFunction, Object[] AArgs)
+    public Object  SendRequest(String AServiceName, String AServiceVersion, String AFunction, params Object[] AArgs)
     {
         return SendRequestEx(AServiceName, AServiceVersion, this.StateID, AFunction, AArgs);
     }
