@@ -99,18 +99,22 @@ namespace velteTix
         {
         }
 
+        // Set by the timers, which run on a thread of their own where a throw would end the
+        // process; the Read or Write that their closing of the socket stops throws instead.
+        private bool FTimedOut;
+
         public void recvTimeout(Object obj)
         {
             Socket mysocket = obj as Socket;
+            FTimedOut = true;
             mysocket.Close();
-            throw new Exception("Timeout");
         }
 
         public void trxTimeout(Object obj)
         {
             Socket mysocket = obj as Socket;
+            FTimedOut = true;
             mysocket.Close();
-            throw new Exception("Timeout");
         }
 
         public override void Disconnect()
@@ -132,6 +136,9 @@ namespace velteTix
         // Connect to any specifed host.
         public void Connect(string AHost, int APort)
         {
+            // A closed socket can't connect again, so each connect takes a new one.
+            FSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+
             // Socket timeouts are only set outside the compact framework; there, Read and Write
             // start a Timer instead.
             if (!IsCompactFramework)
@@ -169,23 +176,31 @@ namespace velteTix
             if (IsCompactFramework)
             {
                 // One-shot timer that closes the socket after RequestTimeout ms, ending a blocked
-                // Read; it is stopped and disposed once the loop ends.
+                // Read with "Timeout"; it is stopped and disposed once the loop ends.
+                FTimedOut = false;
                 Timer t = new Timer(new TimerCallback(recvTimeout), FSocket, RequestTimeout, Timeout.Infinite);
                 left = Size;
                 pos = 0;
-                do
+                try
                 {
-                    recd = _NetworkStream.Read(Buffer, pos, left);
-                    if (recd <= 0)
+                    do
                     {
-                        break;
-                    }
-                    else
-                    {
-                        pos += recd;
-                        left = left - recd;
-                    }
-                } while (left > 0);
+                        recd = _NetworkStream.Read(Buffer, Ofs + pos, left);
+                        if (recd <= 0)
+                        {
+                            break;
+                        }
+                        else
+                        {
+                            pos += recd;
+                            left = left - recd;
+                        }
+                    } while (left > 0);
+                }
+                catch (Exception) when (FTimedOut)
+                {
+                    throw new Exception("Timeout");
+                }
 
                 t.Change(Timeout.Infinite, Timeout.Infinite);
                 t.Dispose();
@@ -196,7 +211,7 @@ namespace velteTix
                 pos = 0;
                 do
                 {
-                    recd = _NetworkStream.Read(Buffer, pos, left);
+                    recd = _NetworkStream.Read(Buffer, Ofs + pos, left);
                     if (recd <= 0)
                     {
                         break;
@@ -216,8 +231,16 @@ namespace velteTix
             if (IsCompactFramework)
             {
                 // One-shot guard for the write, using ConnectTimeout rather than RequestTimeout.
+                FTimedOut = false;
                 Timer t = new Timer(new TimerCallback(trxTimeout), FSocket, ConnectTimeout, Timeout.Infinite);
-                _NetworkStream.Write(Buffer, Ofs, Size);
+                try
+                {
+                    _NetworkStream.Write(Buffer, Ofs, Size);
+                }
+                catch (Exception) when (FTimedOut)
+                {
+                    throw new Exception("Timeout");
+                }
                 t.Change(Timeout.Infinite, Timeout.Infinite);
                 t.Dispose();
             }

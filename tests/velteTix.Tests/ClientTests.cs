@@ -85,6 +85,47 @@ namespace velteTix.Tests
         }
 
         [Fact]
+        public void TransportReadsAtTheOffsetConnectsAgainAndTimesOut()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            try
+            {
+                TkbmMWTCPIPTransport t = new TkbmMWTCPIPTransport();
+                for (int i = 0; i < 2; i++)
+                {
+                    t.Connect("127.0.0.1", PortOf(l));
+                    using (Socket peer = l.AcceptSocket())
+                    {
+                        peer.Send(new byte[] { 1, 2, 3 });
+                        byte[] B = { 9, 9, 0, 0, 0 };
+                        Assert.Equal(3, t.Read(B, 2, 3));
+                        Assert.Equal(new byte[] { 9, 9, 1, 2, 3 }, B);
+                    }
+                    t.Disconnect();
+                }
+
+                // On the compact framework, a Read or Write that the peer leaves waiting fails the
+                // call with "Timeout"; the peer neither answers nor reads.
+                t.IsCompactFramework = true;
+                t.RequestTimeout = 200;
+                t.ConnectTimeout = 200;
+                t.Connect("127.0.0.1", PortOf(l));
+                using (Socket peer = l.AcceptSocket())
+                    Assert.Equal("Timeout", Assert.Throws<Exception>(() => t.Read(new byte[1], 0, 1)).Message);
+                t.Disconnect();
+                t.Connect("127.0.0.1", PortOf(l));
+                using (Socket peer = l.AcceptSocket())
+                    Assert.Equal("Timeout", Assert.Throws<Exception>(() => t.Write(new byte[64 << 20], 0, 64 << 20)).Message);
+                t.Disconnect();
+            }
+            finally
+            {
+                l.Stop();
+            }
+        }
+
+        [Fact]
         public void DemoRunsEndToEnd()
         {
             string dir = Directory.CreateTempSubdirectory("drabetor").FullName;
