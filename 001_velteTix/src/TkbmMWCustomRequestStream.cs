@@ -108,6 +108,8 @@ public class TkbmMWCustomResponseStream : TkbmMWCustomTransportStream
         int l;
         l = this.ReadCount();
         // This count only marks whether a stream follows; ReadStream reads its own length.
+        // The last response's stream is dropped first, so ResultStream holds only this one's.
+        this.Stream.SetLength(0);
         if (l > 0)
         {
             // Read any stream for the variable arg.

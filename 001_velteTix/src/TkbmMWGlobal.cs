@@ -385,7 +385,8 @@ namespace velteTix
                                                     WriteFloat(Convert.ToDouble(aVariant));
                                                 }
                                                 else
-                                                    return; // Forget about the rest.
+                                                    // Nothing else has a wire form; skipping it would leave arrays a value short.
+                                                    throw new Exception("Unsupported datatype " + T.Name);
                 }
             }
 

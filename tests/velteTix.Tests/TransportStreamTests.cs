@@ -34,6 +34,26 @@ namespace velteTix.Tests
             Assert.Equal("a", inner[0]);
             Assert.Equal(new byte[] { 7 }, Assert.IsType<byte[]>(inner[1]));
             Assert.Null(nested[2]);
+
+            // A type with no wire form fails rather than leave the array a value short.
+            Exception e = Assert.Throws<Exception>(() => new TkbmMWCustomTransportStream().WriteVariant(new object[] { 1.5m, 2 }));
+            Assert.Equal("Unsupported datatype Decimal", e.Message);
+        }
+
+        [Fact]
+        public void ResultStreamHoldsOnlyTheLastResponsesStream()
+        {
+            TkbmMWCustomResponseStream r = new TkbmMWCustomResponseStream();
+            foreach (byte[] data in new[] { new byte[] { 1, 2, 3 }, new byte[] { 7 } })
+            {
+                r.FDataStream.SetLength(0);
+                r.WriteVariant(null);
+                r.WriteCount(1);
+                r.WriteStream(new MemoryStream(data));
+                r.FDataStream.Position = 0;
+                r.ReadResponse();
+                Assert.Equal(data, r.Stream.ToArray());
+            }
         }
 
         [Fact]
