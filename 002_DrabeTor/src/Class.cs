@@ -54,11 +54,11 @@ namespace DrabeTor
             _res=s.SendRequestEx(netname,pw,id,"EXTRAVARCREATE");
             _res=s.SendRequestEx(netname,pw,id,"GISFORMAT",3);
             // Node lookup goes to basename without a state id; the reply is [err, node].
-            _arr=(object[])s.SendRequest(basename,pw,"COORDINATE2NODE",porttouse,lon,lat);
+            _arr=(object[])s.SendRequestEx(basename,pw,-1,"COORDINATE2NODE",porttouse,lon,lat);
             err=(int)_arr[0];
             orignode=(int)_arr[1];
             Console.WriteLine("Coordinate2Node From: err="+err+" node="+orignode);
-            _arr=(object[])s.SendRequest(basename,pw,"COORDINATE2NODE",porttouse,lon2,lat2);
+            _arr=(object[])s.SendRequestEx(basename,pw,-1,"COORDINATE2NODE",porttouse,lon2,lat2);
             err=(int)_arr[0];
             destnode=(int)_arr[1];
             Console.WriteLine("Coordinate2Node To: err="+err+" node="+destnode);
