@@ -125,16 +125,14 @@ namespace DrabeTor
 				Console.WriteLine("______Attributes:");
 				for(int t2=0;t2<xs5.Length;t2++)
 				{
-					object att=(object)xs5[t2];
-					Console.WriteLine("_________Attribute["+t2+"]="+att.ToString());
+					Console.WriteLine("_________Attribute["+t2+"]="+xs5[t2].ToString());
 				}
 				object[] xs6=(object[])xs4[1];
 				Console.WriteLine("______Sections:");
 				for(int t2=0;t2<xs6.Length;t2++)
 				{
-					object xs7=(object)xs6[t2];
 					Console.WriteLine("_________Section["+t2+"]:");
-					object[] xs8=(object[])(object[])xs7;
+					object[] xs8=(object[])xs6[t2];
 					for(int t3=0;t3<xs8.Length;t3++)
 					{
 						object[] coor=(object[])xs8[t3];

@@ -666,27 +666,22 @@ namespace velteTix
                         return null;
                     case varByte:
                         S = ReadString();
-                        byte B = byte.Parse(S);
-                        return B;
+                        return byte.Parse(S);
                     case varBoolean:
                         S = ReadString();
                         // Any text except exact "TRUE" reads as false.
-                        bool B1 = (S.Equals("TRUE"));
-                        return B1;
+                        return S.Equals("TRUE");
                     case varInteger:
                         S = ReadString();
-                        int I = int.Parse(S);
-                        return I;
+                        return int.Parse(S);
                     case varLongWord:
                     case varInt64:
                         S = ReadString();
-                        Int64 L = Int64.Parse(S);
-                        return L;
+                        return Int64.Parse(S);
                     case varSmallint:
                     case varShortInt:
                         S = ReadString();
-                        short s = short.Parse(S);
-                        return s;
+                        return short.Parse(S);
                     case varDate:
                         return ReadDateTime();
                     case varOleStr:
@@ -711,7 +706,7 @@ namespace velteTix
             // ReadResponseHeader.
             if (I != StreamIdentifier)
                 throw new Exception("Invalid datastream");
-            String S = ReadString();
+            ReadString();
             Version = ReadString();
         }
     }
