@@ -421,9 +421,9 @@ namespace velteTix
 
             XORSum = 0x00;
             C = S.ToCharArray();
-            // The checksum covers the first 16 characters (varShortInt): "ZENMEVIO X" and the
+            // The checksum covers the first 16 characters: "ZENMEVIO X" and the
             // first 6 size digits.
-            for (i = 0; i < varShortInt; i++)
+            for (i = 0; i < 16; i++)
                 XORSum = (byte)((XORSum ^ C[i]) & 0xFF);
 
             // Reads the two hex checksum digits at offset 20, after the space and 'X'.
@@ -453,7 +453,7 @@ namespace velteTix
             S = "ZENMEVIO X" + SS + ' ';
             XORSum = 0x00;
             char[] c = S.ToCharArray();
-            for (int i = 0; i < varShortInt; i++)
+            for (int i = 0; i < 16; i++)
                 XORSum = (byte)((XORSum ^ (byte)c[i]) & 0xFF);
 
             SS = XORSum.ToString("X");
