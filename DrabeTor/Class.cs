@@ -69,9 +69,9 @@ namespace DrabeTor
 			_arr=(object[])s.SendRequestEx(netname,pw,id,"ROUTELIST",3,1,2,3,0,0,0,false,1);
             err=(int)_arr[0];
             double df_BaseDistance=(double)_arr[1];
-            double bf_BaseRouteTime=(double)_arr[2];
+            double df_BaseRouteTime=(double)_arr[2];
 			String filename=(String)_arr[3];
-			Console.WriteLine("RouteList: err="+err+" dist="+df_BaseDistance+" time="+bf_BaseRouteTime+" file="+filename);
+			Console.WriteLine("RouteList: err="+err+" dist="+df_BaseDistance+" time="+df_BaseRouteTime+" file="+filename);
 
 			// The reply holds two byte arrays, the XML data first and the schema second, written
 			// out in that order.
@@ -98,12 +98,12 @@ namespace DrabeTor
 			_arr=(object[])s.SendRequestEx(netname,pw,id,"ROUTELIST",3,1,2,3,0,0,0,false,1);
             err=(int)_arr[0];
             df_BaseDistance=(double)_arr[1];
-            bf_BaseRouteTime=(double)_arr[2];
+            df_BaseRouteTime=(double)_arr[2];
 
 			// Layout: xs[0] version, xs[1] fields as [name, type, width, decimals], xs[2] records
 			// as [attributes, sections], each section a list of [X, Y].
 			object[] xs=(object[])_arr[3];
-			Console.WriteLine("RouteList: err="+err+" dist="+df_BaseDistance+" time="+bf_BaseRouteTime);
+			Console.WriteLine("RouteList: err="+err+" dist="+df_BaseDistance+" time="+df_BaseRouteTime);
 			Console.WriteLine("Traversing array");
 			Console.WriteLine("_arr[0]: Array version="+xs[0].ToString());
 			Console.WriteLine("_arr[1]: Fields");
